@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace WeighbridgeModule.Utils
+{
+	static class TaskExtensions
+	{
+		public static void FireAndForget(this Task task)
+		{
+		}
+	}
+}
