@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using System.Runtime.Serialization.Json;
 using GenLib.Utils;
-using WasteWeigh_v2;
 using WeighbridgeModule.Repository;
 using Newtonsoft.Json;
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Runtime.Serialization.Json;
 using System.Threading.Tasks;
-using WasteWeigh_v2;
 using WeighbridgeModule.Forms;
 using WeighbridgeModule.Repository;
 

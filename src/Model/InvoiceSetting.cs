@@ -1,7 +1,6 @@
 using System.Runtime.Serialization.Json;
 using System.Runtime.Serialization.Formatters.Binary;
 using Newtonsoft.Json;
-using WasteWeigh_v2;
 using WeighbridgeModule.Repository;
 using GenLib.Utils;
 using SQLite;

@@ -1,8 +1,6 @@
-using GenLib.Debug;
 using GenLib.Utils;
 using Newtonsoft.Json;
 using System.Runtime.Serialization.Json;
-using WasteWeigh_v2;
 using WeighbridgeModule.Repository;
 
 namespace WeighbridgeModule.Model

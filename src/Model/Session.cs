@@ -9,7 +9,6 @@ using WeighbridgeModule.Model.DownloadManager;
 using WeighbridgeModule.Repository;
 using WeighbridgeModule.Service;
 using GenLib.Camera;
-using WeighbridgeModule.Web;
 
 namespace WeighbridgeModule.Model
 {
@@ -44,7 +43,7 @@ namespace WeighbridgeModule.Model
             Logger.Info(LogSource, "===============================");
 
             DownloadManager.CancelAll();
-
+            _retryUploadTimer?.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         public DatasetDownloadManager DownloadManager { get; private set; }

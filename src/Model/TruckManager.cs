@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using GenLib.Repository;
 using GenLib.Utils;
 using WeighbridgeModule.Repository;
 using System.Linq.Expressions;

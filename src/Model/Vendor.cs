@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using SQLite;
 using System;
 using System.Runtime.Serialization.Json;
-using WasteWeigh_v2;
 using WeighbridgeModule.Repository;
 
 namespace WeighbridgeModule.Model

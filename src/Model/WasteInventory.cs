@@ -120,7 +120,7 @@ namespace WeighbridgeModule.Model
 				if (uomType == TicketBillingType.Weight)
 				{
 					UnitOfMessure weightUnit = default(UnitOfMessure);
-					if (WeightData.TryParseUnitOfMeasurement(wasteInventory.Uom, ref weightUnit) == false)
+					if (WeightData.TryParseUnitOfMeasurement(wasteInventory.Uom, out weightUnit) == false)
 					{
 						Logger.Warn(LogSource, string.Format("Site UOM ({0}) is invalid weight uom.", wasteInventory.Uom));
 						continue;

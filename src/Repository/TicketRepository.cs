@@ -1,4 +1,3 @@
-using GenLib.Http;
 using GenLib.Utils;
 using Newtonsoft.Json;
 using SQLite;
@@ -11,7 +10,6 @@ using System.Net.Http.Headers;
 using WeighbridgeModule.Forms;
 using WeighbridgeModule.Model;
 using WeighbridgeModule.Service;
-using static WeighbridgeModule.Service.WastedgeAPI;
 
 namespace WeighbridgeModule.Repository {
     static class TicketRepository {
@@ -156,7 +154,7 @@ namespace WeighbridgeModule.Repository {
                                         && (filter.IncludingStatus.Contains(item.Status) || item.SyncStatus == SyncStatus.ErrorOccured)
             );
             if(filter.ExactMatch) {
-                query = query.Where(item => item.TruckNumber.Equals(filter.TruckNumber, StringComparison.OrdinalIgnoreCase) || item.TruckPlateNumber.Equals(filter.TruckNumber, StringComparison.OrdinalIgnoreCase));
+                query = query.Where(item => item.TruckNumber.ToUpper() == filter.TruckNumber.ToUpper() || item.TruckPlateNumber.ToUpper() == filter.TruckNumber.ToUpper());
             } else if(!string.IsNullOrEmpty(filter.TruckNumber)) {
                 query = query.Where(item => item.TruckNumber.Contains(filter.TruckNumber) || item.TruckPlateNumber.Contains(filter.TruckNumber));
             }

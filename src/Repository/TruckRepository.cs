@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using WeighbridgeModule.Forms;
 using WeighbridgeModule.Model;
-using static WeighbridgeModule.Service.WastedgeAPI;
 
 namespace WeighbridgeModule.Repository {
     class TruckRepository {

@@ -494,6 +494,32 @@ namespace WeighbridgeModule.Service
 			return list;
 		}
 
+		public InvoiceSetting GetInvoiceSetting()
+		{
+			Logger.Info( LogSource, "Getting Invoice Setting..." );
+			string jsonStr = _api.ExecuteRaw( "actions/GetSystemTables", string.Format( "Tables={0}", Uri.EscapeUriString( "system/standard" ) ), "GET" );
+			JObject result = (JObject)ParseJson( jsonStr );
+
+			string taxCode = null, taxRate = null;
+			foreach( JToken item in result[ "system/standard" ].Children() )
+			{
+				string code = Convert.ToString( item[ "code" ] );
+				if( code == "TaxCode" )
+					taxCode = Convert.ToString( item[ "description" ] );
+				else if( code == "TaxRate" )
+					taxRate = Convert.ToString( item[ "description" ] );
+			}
+
+			decimal rate;
+			if( string.IsNullOrEmpty( taxCode ) || !decimal.TryParse( taxRate, NumberStyles.Number, _defaultCultureInfo, out rate ) )
+			{
+				Logger.Error( LogSource, string.Format( "Invoice Setting not found: TaxCode=\"{0}\", TaxRate=\"{1}\"", taxCode, taxRate ) );
+				return null;
+			}
+
+			return new InvoiceSetting { Id = 1, TaxCode = taxCode, TaxRate = rate };
+		}
+
 		Dictionary<string, WasteType> GetWasteDescriptions()
 		{
 			EntitySchema entitySchema = GetEntitySchema( _entityPaths[ "WasteTypeTable" ] );
@@ -934,6 +960,57 @@ namespace WeighbridgeModule.Service
 			string end = customers.Count > 0 ? customers[ customers.Count - 1 ].CustomerNumber.ToString() : "N/A";
 			Logger.Info( LogSource, string.Format( "GetCustomers: found {0} customers ({1} ... {2}), hasMore={3}", customers.Count, begin, end, hasMore ) );
 			return customers;
+		}
+
+		private List<Customer> QueryCustomers( string queryStr )
+		{
+			Logger.Info( LogSource, string.Format( "FindCustomers, Query:{0}", queryStr ) );
+			EntitySchema entitySchema = GetEntitySchema( _entityPaths[ "Customer" ] );
+			ApiQuery query = _api.CreateQuery( entitySchema );
+			query.Query = queryStr;
+			query.Output = OutputFormat.JSON;
+			query.Display = CustomerQueryDisplayFilter;
+			ResultSet reader = ExecuteReader( query );
+
+			var customers = new List<Customer>();
+			while( reader.Next() )
+			{
+				Customer item = new Customer();
+				FillCustomerData( item, reader );
+				customers.Add( item );
+			}
+
+			Logger.Info( LogSource, string.Format( "FindCustomers returns {0} customers.", customers.Count ) );
+			return customers;
+		}
+
+		public List<Customer> FindCustomers( decimal custNum, string name, string addr )
+		{
+			var conditions = new List<string>();
+			if( custNum != 0 )
+				conditions.Add( string.Format( _defaultCultureInfo, "cust_number='{0}'", custNum ) );
+			if( !string.IsNullOrWhiteSpace( name ) )
+				conditions.Add( string.Format( "name LIKE '%{0}%'", GetEscapedString( name.Trim() ) ) );
+			if( !string.IsNullOrWhiteSpace( addr ) )
+				conditions.Add( string.Format( "address_1 LIKE '%{0}%'", GetEscapedString( addr.Trim() ) ) );
+
+			if( conditions.Count == 0 )
+				return new List<Customer>();
+
+			return QueryCustomers( string.Join( " AND ", conditions ) );
+		}
+
+		public List<Customer> FindCustomers( List<decimal> custNumbers )
+		{
+			if( custNumbers == null || custNumbers.Count == 0 )
+				return new List<Customer>();
+
+			return QueryCustomers( string.Format( "cust_number IN ({0})", string.Join( ",", custNumbers.Select( e => e.ToString( _defaultCultureInfo ) ) ) ) );
+		}
+
+		public Customer GetCustomer( decimal custNum )
+		{
+			return QueryCustomers( string.Format( _defaultCultureInfo, "cust_number='{0}'", custNum ) ).FirstOrDefault();
 		}
 
 		private bool FillTicketData( Ticket ticket, ResultSet reader )

@@ -1,0 +1,9 @@
+namespace WeighbridgeModule.Config.Scale
+{
+    public enum ScaleDirection
+    {
+        Unknown,
+        In,
+        Out
+    }
+}

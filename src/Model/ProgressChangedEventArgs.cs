@@ -1,0 +1,9 @@
+using System;
+
+namespace WeighbridgeModule.Model
+{
+    internal class ProgressChangedEventArgs : EventArgs
+    {
+        public string Message { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace WeighbridgeModule.ViewModel
+{
+	public enum WarningMessageType
+	{
+		Normal,
+		Loading,
+		Warning,
+		Critical
+	}
+}
