@@ -87,6 +87,11 @@ namespace WeighbridgeModule.Model
                     m_service = ServiceFatory.GetTicketService();
                 }
 
+                if (user.ServerIsDifferentFromLast)
+                {
+                    SessionRepository.Clear();
+                }
+
                 ReportProgress("Authenticating...");
                 LoginResult r = m_service.Login(user, ReportProgress);
 
@@ -102,10 +107,6 @@ namespace WeighbridgeModule.Model
 
                         if (string.IsNullOrEmpty(errorMsg) && nextTicketNumber > 0)
                         {
-                            if (user.ServerIsDifferentFromLast)
-                            {
-                                SessionRepository.Clear();
-                            }
                             ticketNumber = SessionRepository.ResetTicketNumber(nextTicketNumber);
                         }
                         else

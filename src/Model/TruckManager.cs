@@ -83,6 +83,7 @@ namespace WeighbridgeModule.Model
 			{
                 List<Truck> downloaded = await Task.Run(()=>downloaded = Session.Service.GetTrucks(truckNumbers));
                 TruckRepository.SaveTrucks(downloaded);
+                trucks.AddRange(downloaded);
             }
             catch (Exception e)
 			{

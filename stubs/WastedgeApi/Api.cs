@@ -306,38 +306,25 @@ namespace WastedgeApi
             _records = records;
         }
 
+        protected virtual string Action => "create";
+
         // The server's reply for each record, in order (for tickets "id|ticket_number").
         public StringCollection Execute()
         {
-            return Results(_api.Send("POST", "create/" + _entity.Name, _records.ToJson()));
-        }
-
-        internal static StringCollection Results(string reply)
-        {
             var result = new StringCollection();
-            foreach (JToken item in Api.Parse(reply)["results"])
+            foreach (JToken item in Api.Parse(_api.Send("POST", Action + "/" + _entity.Name, _records.ToJson()))["results"])
                 result.Add((string)item);
             return result;
         }
     }
 
-    public class ApiUpdate
+    public class ApiUpdate : ApiCreate
     {
-        private readonly Api _api;
-        private readonly EntitySchema _entity;
-        private readonly RecordSet _records;
-
-        internal ApiUpdate(Api api, EntitySchema entity, RecordSet records)
+        internal ApiUpdate(Api api, EntitySchema entity, RecordSet records) : base(api, entity, records)
         {
-            _api = api;
-            _entity = entity;
-            _records = records;
         }
 
-        public StringCollection Execute()
-        {
-            return ApiCreate.Results(_api.Send("POST", "update/" + _entity.Name, _records.ToJson()));
-        }
+        protected override string Action => "update";
     }
 
     public class ApiFieldError

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
 using System.Threading.Tasks;
 using WeighbridgeModule.Config;
 using WeighbridgeModule.Model;
@@ -60,6 +62,27 @@ namespace WeighbridgeModule.Tests
             var result = await new LoginViewModel().LoginAsync("operator", password);
             Assert.True(result.Result.Succ, result.Result.ErrorMessage);
             return result.SessionViewModel;
+        }
+
+        public static void WaitUntil(Func<bool> condition, int seconds = 20)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!condition() && DateTime.Now < until)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            Assert.True(condition(), "Timed out waiting.");
+        }
+
+        /// <summary>
+        /// The stand-in server's record of a ticket, or null.
+        /// </summary>
+        public static JObject ServerTicket(StandInServer server, string ticketNumber)
+        {
+            lock (server.SyncRoot)
+            {
+                return server.Records("landfill/booking").Cast<JObject>().SingleOrDefault(e => (string)e["ticket_number"] == ticketNumber);
+            }
         }
 
         public static Ticket NewTicket(Session session, string truck, TicketServiceFunction function, float weightIn, float weightOut)
