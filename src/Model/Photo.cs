@@ -34,7 +34,7 @@ namespace WeighbridgeModule.Model
         /// <summary>
         /// UTC time when the photo was captured
         /// </summary>
-        public DateTime GenerationTimeUTC { get { return m_generationTimeUTC; } }
+        public DateTime GenerationTimeUTC { get { return m_generationTimeUTC; } set { m_generationTimeUTC = value; } }
 
         /// <summary>
         /// Offline file name -> must be unique

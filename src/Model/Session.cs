@@ -43,7 +43,9 @@ namespace WeighbridgeModule.Model
             Logger.Info(LogSource, "===============================");
 
             DownloadManager.CancelAll();
-            _retryUploadTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+            _started = false;
+            _retryUploadTimer?.Dispose();
+            _retryUploadTimer = null;
         }
 
         public DatasetDownloadManager DownloadManager { get; private set; }
@@ -221,7 +223,7 @@ namespace WeighbridgeModule.Model
                 OnUploadStatusChanged();
             }
 
-            StartUploadModifiedTickets(delaySec);
+            if (_started) StartUploadModifiedTickets(delaySec);
 
             this.UploadInProgress = false;
         }
@@ -350,7 +352,16 @@ namespace WeighbridgeModule.Model
 
         private void OnRetryUploadTimerCallback(object state)
         {
-            DoUpload();
+            try
+            {
+                DoUpload();
+            }
+            catch (Exception e)
+            {
+                Logger.Error(LogSource, string.Format("Upload failed: {0}", e.Message));
+                this.UploadInProgress = false;
+                if (_started) StartUploadModifiedTickets(RetryUploadIntervalSec);
+            }
         }
 
         public int RetryUploadIntervalSec { get; set; }
@@ -865,7 +876,7 @@ namespace WeighbridgeModule.Model
                     vendors.FindAll(
                         e =>
                         e.Classification == VendorClassification.SubLocation &&
-                        e.VendorNumber.ToString().StartsWith(myTipSiteNum.ToString("N0") + ".")));
+                        e.VendorNumber.ToString().StartsWith(myTipSiteNum.ToString("F0") + ".")));
             }
         }
 

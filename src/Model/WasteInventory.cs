@@ -81,7 +81,12 @@ namespace WeighbridgeModule.Model
 				if (ticket.UpdateTimeStamp.Value.ToFileTime() <= WasteInventoryLastUpdatedTime)
 					continue;
 
+				// a completed ticket updated later (e.g. invoiced) is counted once only
+				if (Repository.SessionRepository.GetGenericInfo<bool>(tagName + "." + ticket.TicketNumber))
+					continue;
+
 				UpdateWasteInventoryByTicket(ticket);
+				Repository.SessionRepository.SetGenericInfo(tagName + "." + ticket.TicketNumber, true);
 				if (ticket.UpdateTimeStamp.Value.ToFileTime() > newWasteInventoryLastUpdatedTime)
 					newWasteInventoryLastUpdatedTime = ticket.UpdateTimeStamp.Value.ToFileTime();
 			}

@@ -308,6 +308,8 @@ namespace WeighbridgeModule.Repository {
                     toInsert.Add(each);
                 }
                 allValidTickets.Add(each);
+            }
+            foreach(var each in allValidTickets) {
                 if(each.IsSubTicket) {
                     List<Ticket> group;
                     if(!subTicketGroup.TryGetValue(each.MasterTicketNumber, out group)) {
@@ -336,7 +338,7 @@ namespace WeighbridgeModule.Repository {
             //update master ticket's grand total charge
             var modified = new List<Ticket>();
             foreach(var item in subTicketGroup) {
-                var master = downloaded.Find(x => x.TicketNumber == item.Key);
+                var master = allValidTickets.Find(x => x.TicketNumber == item.Key);
                 if(master == null) {
                     Logger.Warn(LogSource, string.Format("Failed to update master ticket's ({0}) grand total charge: not found in download list.", item.Key));
                     continue;

@@ -144,6 +144,7 @@ namespace WeighbridgeModule.Service
 				}
 			}
 
+			user.OfflineAuthenticatedOnly = false;
 			string error;
 			try
 			{
@@ -1758,8 +1759,8 @@ namespace WeighbridgeModule.Service
 			Logger.Info( LogSource, string.Format( "Uploading Truck: {0}", truck ) );
 
 			string jsonData = string.Format( "PlateNumber={0}&TruckNumber={1}&TareWeight={2}&TareDate={3}&TareExpiryDate={4}",
-				GetEscapedString( truck.PlateNumber ),
-				GetEscapedString( truck.TruckNumber ),
+				Uri.EscapeDataString( truck.PlateNumber ?? string.Empty ),
+				Uri.EscapeDataString( truck.TruckNumber ?? string.Empty ),
 				truck.TareWeightInKg,
 				truck.TareWeightDate.HasValue ? truck.TareWeightDate.Value.ToString( "dd/MM/yyyy" ) : string.Empty,
 				truck.TareWeightExpiryDate.HasValue ? truck.TareWeightExpiryDate.Value.ToString( "dd/MM/yyyy" ) : string.Empty

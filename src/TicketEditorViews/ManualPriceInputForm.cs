@@ -232,10 +232,10 @@ namespace WeighbridgeModule.TicketEditorViews
         private void UpdateTaxLabel()
         {
             decimal unitTax = BillingInfo.RoundMoney(m_unitExcTax * TaxRate, 4);
-            labTaxRate.Text = string.Format("GST ({0}): {1:C}", TaxRate.ToString("P"), DisplayMoney(unitTax));
+            labTaxRate.Text = string.Format("GST ({0}): {1:C}", TaxRate.ToString("P"), unitTax);
 
             decimal totalTax = BillingInfo.RoundMoney(m_totalExcTax * TaxRate, 4);
-            labTaxRateTotalCharge.Text = string.Format("GST ({0}): {1:C}", TaxRate.ToString("P"), DisplayMoney(totalTax));
+            labTaxRateTotalCharge.Text = string.Format("GST ({0}): {1:C}", TaxRate.ToString("P"), totalTax);
 
             groupBox2.Text = string.Format("Include GST ({0})", TaxRate.ToString("P"), DisplayMoney(unitTax));
         }

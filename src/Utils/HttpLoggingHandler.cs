@@ -2,6 +2,7 @@ using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Threading;
+using System.Text.RegularExpressions;
 using GenLib.Utils;
 using WeighbridgeModule.Config;
 
@@ -20,12 +21,12 @@ namespace WeighbridgeModule.Utils
 		protected async override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
 		{
 			Logger.Debug(LogSource, "Request:");
-			Logger.Debug(LogSource, request.ToString());
+			Logger.Debug(LogSource, Regex.Replace(request.ToString(), @"(Authorization: \S+ )\S+", "$1******"));
 
 			if (request.Content != null)
 			{
 				string content = await request.Content.ReadAsStringAsync();
-				Logger.Debug(LogSource, content);
+				Logger.Debug(LogSource, Regex.Replace(content, @"(""?password""?\s*[:=]\s*""?)[^""&,}\s]*", "$1******", RegexOptions.IgnoreCase));
 			}
 			Logger.Debug(LogSource, string.Empty);
 

@@ -117,6 +117,8 @@ namespace WeighbridgeModule.ViewModel
 			catch (InvalidOperationException ex)
 			{
 				Logger.Warn(LogSource, $"InvalidOperationException thrown when searching local tickets: {Shared.FindInnerMostException(ex).Message}");
+				SetWarningMessage($"Failed to search local tickets: {Shared.FindInnerMostException(ex).Message}", WarningMessageType.Warning);
+				return;
 			}
 
 			CheckWarning();

@@ -35,6 +35,10 @@ namespace WeighbridgeModule.Tests
                 {
                     var response = await client.PostAsync("http://127.0.0.1:1/actions/upload_file", new StringContent("{\"fileName\":\"a.jpg\"}"));
                     Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
+
+                    var login = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:1/login") { Content = new StringContent("user=operator&password=weigh123") };
+                    login.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", "b3BlcmF0b3I6d2VpZ2gxMjM=");
+                    await client.SendAsync(login);
                 }
             }
             finally
@@ -48,6 +52,10 @@ namespace WeighbridgeModule.Tests
             Assert.Contains("{\"fileName\":\"a.jpg\"}", text);
             Assert.Contains("StatusCode: 202", text);
             Assert.Contains("{\"linkID\":\"77\"}", text);
+            Assert.Contains("user=operator&password=******", text);
+            Assert.Contains("Authorization: Basic ******", text);
+            Assert.DoesNotContain("weigh123", text);
+            Assert.DoesNotContain("b3BlcmF0b3I6d2VpZ2gxMjM=", text);
         }
     }
 }

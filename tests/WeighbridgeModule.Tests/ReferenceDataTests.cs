@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using WeighbridgeModule.Model;
+using WeighbridgeModule.Repository;
 using WastedgeServer;
 using Xunit;
 
@@ -54,6 +56,23 @@ namespace WeighbridgeModule.Tests
             Assert.Equal("70412.1", booking.BookingNum);
             Assert.Equal(10001M, booking.CustomerNumber);
             Assert.Equal(ServiceType.Commercial, session.LoadRouteSummaryList("T102", DateTime.Today, DateTime.Today).Single().ServiceType);
+        }
+
+        [Fact]
+        public void LoadVendors_TipSiteFromOneThousand_KeepsItsSubLocations()
+        {
+            TestEnvironment.Reset();
+            Program.InstallationSettings.TipSiteNumber = "1000";
+            SessionRepository.SaveVendors(new List<Vendor>
+            {
+                new Vendor { Id = "1000", VendorNumber = 1000M, Classification = VendorClassification.TipSite },
+                new Vendor { Id = "1000.001", VendorNumber = 1000.001M, Classification = VendorClassification.SubLocation },
+            });
+
+            Session session = TestEnvironment.NewSession();
+            session.LoadVendors();
+
+            Assert.Equal(new[] { "1000", "1000.001" }, session.SubLocations.Select(e => e.Id));
         }
 
         [Fact]

@@ -150,6 +150,24 @@ namespace WeighbridgeModule.Tests
         }
 
         [Fact]
+        public async Task Upload_CacheReadFails_RetriedLater()
+        {
+            MainViewModel main = await TestEnvironment.LoginAsync(_server);
+            Ticket ticket = TestEnvironment.NewTicket(main.Session, "T101", TicketServiceFunction.In, 21000, 11250);
+            main.Session.AddTicket(ticket);
+
+            SQLiteDb.Conn.Execute("ALTER TABLE Photo RENAME TO PhotoAway");
+            main.Session.Start();
+            await Task.Delay(2500);
+            bool stuck = main.Session.UploadInProgress;
+            SQLiteDb.Conn.Execute("ALTER TABLE PhotoAway RENAME TO Photo");
+            Assert.False(stuck);
+
+            TestEnvironment.WaitUntil(() => TestEnvironment.ServerTicket(_server, ticket.TicketNumber) != null);
+            main.LogOff();
+        }
+
+        [Fact]
         public async Task LogOff_StopsTheSessionsUploads()
         {
             MainViewModel main = await TestEnvironment.LoginAsync(_server);

@@ -135,6 +135,7 @@ namespace WeighbridgeModule.Tests
             byte[] bytes = File.ReadAllBytes(file);
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, bytes.Take(2));
             Assert.Equal("Front", PhotoRepository.GetNewPhotos().Single().Description);
+            Assert.Equal(photo.GenerationTimeUTC, PhotoRepository.GetNewPhotos().Single().GenerationTimeUTC);
 
             _session.RemovePhotoFromTicket(ticket, photo);
             Assert.True(File.Exists(file));
@@ -143,6 +144,31 @@ namespace WeighbridgeModule.Tests
             Assert.False(File.Exists(file));
             Assert.Empty(_session.LoadTicketDetail(ticket.TicketNumber).Photos);
             Assert.Empty(PhotoRepository.GetNewPhotos());
+        }
+
+        [Fact]
+        public void SaveAndMergeDownloadedTickets_KeepsLocalMasterAndCountsLocalSubTickets()
+        {
+            Ticket master = TestEnvironment.NewTicket(_session, "TRK1", TicketServiceFunction.In, 12000, 8000);
+            master.Comment = "Local note";
+            Ticket sub = _session.CreateNewSubTicket(master);
+            sub.TotalChargeExcTax = 20;
+            master.SubTickets.Add(sub);
+            _session.AddTicket(master);
+            int syncInfoId = TicketRepository.GetTicketWithSyncStatus(master.TicketNumber).SyncInfoId;
+
+            TicketRepository.SaveAndMergeDownloadedTickets(new System.Collections.Generic.List<Ticket>
+            {
+                new Ticket { TicketNumber = master.TicketNumber, TruckNumber = "TRK1", Comment = "Server copy" },
+                new Ticket { TicketNumber = sub.TicketNumber, MasterTicketNumber = master.TicketNumber, TruckNumber = "TRK1", TotalChargeExcTax = 5 },
+            });
+
+            Ticket merged = TicketRepository.GetTicketWithSyncStatus(master.TicketNumber);
+            Assert.Equal("Local note", merged.Comment);
+            Assert.Equal(syncInfoId, merged.SyncInfoId);
+            Assert.Equal(SyncStatus.LocalModified, merged.Sync.Status);
+            Assert.Equal(20M, merged.SubTicketsTotalChargeExcTax);
+            Assert.Equal(2M, merged.SubTicketsTax);
         }
 
         [Fact]

@@ -58,6 +58,9 @@ namespace WeighbridgeModule.Tests
 
                     light.Disconnect();
                     Assert.Equal(PeripheryDeviceStatus.NotConnected, light.Status);
+
+                    light.Connect();
+                    Assert.Equal(PeripheryDeviceStatus.Connected, light.Status);
                 }
             }
         }
@@ -82,6 +85,20 @@ namespace WeighbridgeModule.Tests
                 Assert.NotNull(light.LastError);
                 Assert.Contains("127.0.0.1:" + port, light.LastError);
                 Assert.Equal(light.LastError, raisedError);
+            }
+        }
+
+        [Fact]
+        public async Task ConnectAsync_InvalidSettings_ReportsError()
+        {
+            var settings = Settings(TrafficLightSettings.DefaultPort);
+            settings.Host = "";
+            using (var light = new TrafficLightDevice(settings))
+            {
+                await light.ConnectAsync();
+
+                Assert.Equal(PeripheryDeviceStatus.NotConnected, light.Status);
+                Assert.Equal(settings.Validate(), light.LastError);
             }
         }
     }

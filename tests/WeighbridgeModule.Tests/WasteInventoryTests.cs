@@ -24,7 +24,7 @@ namespace WeighbridgeModule.Tests
                 new WasteInventory { Id = "2", SiteId = "200", WasteTypeCode = "GW", SubLocationVendorId = "200.001", Capacity = 100, Stock = 50, Uom = "TN" },
             });
 
-            Save(session, TicketServiceFunction.In, TicketStatus.Completed, 12000, 10000);
+            Ticket completed = Save(session, TicketServiceFunction.In, TicketStatus.Completed, 12000, 10000);
             Save(session, TicketServiceFunction.Out, TicketStatus.Completed, 10500, 10000);
             Save(session, TicketServiceFunction.In, TicketStatus.Open, 15000, 10000);
 
@@ -34,9 +34,16 @@ namespace WeighbridgeModule.Tests
 
             session.WasteInventoryManager.UpdateWasteInventory();
             Assert.Equal(51.5M, Stock("1"));
+
+            // invoiced later: the same ticket is not counted again
+            completed.Status = TicketStatus.Invoiced;
+            completed.UpdateTimeStamp = DateTime.Now;
+            TicketRepository.SaveTicket(completed);
+            session.WasteInventoryManager.UpdateWasteInventory();
+            Assert.Equal(51.5M, Stock("1"));
         }
 
-        static void Save(Session session, TicketServiceFunction function, TicketStatus status, float gross, float tare)
+        static Ticket Save(Session session, TicketServiceFunction function, TicketStatus status, float gross, float tare)
         {
             Ticket ticket = TestEnvironment.NewTicket(session, "TRK1", function, function == TicketServiceFunction.In ? gross : tare, function == TicketServiceFunction.In ? tare : gross);
             ticket.SubLocationId = "100.001";
@@ -44,6 +51,7 @@ namespace WeighbridgeModule.Tests
             ticket.UpdateTimeStamp = DateTime.Now.AddSeconds(-1);
             TicketRepository.SaveTicket(ticket);
             SessionRepository.GenerateNextTicketNumber();
+            return ticket;
         }
 
         static decimal Stock(string id)

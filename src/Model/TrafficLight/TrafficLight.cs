@@ -87,7 +87,9 @@ namespace WeighbridgeModule.Model.TrafficLight
 
         public async Task<String> GetCurrentStatusAsync()
         {
-            InitLightSwitch();
+            var initError = InitLightSwitch();
+            if (!string.IsNullOrEmpty(initError))
+                return LastError = initError;
 
             Logger.Info(LogSource, string.Format("Getting current status of the lights..."));
 
@@ -188,8 +190,7 @@ namespace WeighbridgeModule.Model.TrafficLight
 
         public void Connect()
         {
-            var task = ConnectAsync();
-            task.RunSynchronously();
+            var task = Task.Run(() => ConnectAsync());
             task.Wait();
         }
 
