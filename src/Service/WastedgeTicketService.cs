@@ -294,12 +294,12 @@ namespace WeighbridgeModule.Service
 			PrintBranchTree( root, 1 );
 
 			// Find my branches and print out IDs.
-			var names = _user.BranchTitles.Trim().Split( new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries );
+			var branchTitles = _user.BranchTitles.Trim().Split( new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries );
 			var myBranches = new List<Branch>();
 			var notFoundTitles = new List<string>();
-			for( int i = 0; i < names.Length; i++ )
+			for( int i = 0; i < branchTitles.Length; i++ )
 			{
-				string title = names[ i ].Trim();
+				string title = branchTitles[ i ].Trim();
 				Branch branch = allBranches.Find( item => string.Equals( item.Title, title, StringComparison.OrdinalIgnoreCase ) );
 				if( branch == null )
 					notFoundTitles.Add( title );
@@ -321,8 +321,8 @@ namespace WeighbridgeModule.Service
 			if( branch == null )
 				return;
 
-			string message = new string( '.', indent * 2 );
-			Logger.Info( LogSource, string.Format( "{0}{1}:{2} ({3})", message, branch.Id, branch.Title, branch.Description ) );
+			string indentation = new string( '.', indent * 2 );
+			Logger.Info( LogSource, string.Format( "{0}{1}:{2} ({3})", indentation, branch.Id, branch.Title, branch.Description ) );
 
 			foreach( var child in branch.Children )
 			{
@@ -870,16 +870,16 @@ namespace WeighbridgeModule.Service
 			else if( paymentMethod.Equals( "EFT", StringComparison.InvariantCultureIgnoreCase ) )
 				customer.PaymentMethod = CustomerPaymentMethod.EFT;
 
-			string changeReason = Convert.ToString( data[ "cut_off_swt" ] );
-			if( string.IsNullOrWhiteSpace( changeReason ) )
+			string cutOffStatus = Convert.ToString( data[ "cut_off_swt" ] );
+			if( string.IsNullOrWhiteSpace( cutOffStatus ) )
 				customer.Status = CustomerStatus.Active;
-			else if( string.Equals( changeReason, "C", StringComparison.OrdinalIgnoreCase ) )
+			else if( string.Equals( cutOffStatus, "C", StringComparison.OrdinalIgnoreCase ) )
 				customer.Status = CustomerStatus.CreditHold;
-			else if( string.Equals( changeReason, "L", StringComparison.OrdinalIgnoreCase ) )
+			else if( string.Equals( cutOffStatus, "L", StringComparison.OrdinalIgnoreCase ) )
 				customer.Status = CustomerStatus.Legal;
-			else if( string.Equals( changeReason, "N", StringComparison.OrdinalIgnoreCase ) )
+			else if( string.Equals( cutOffStatus, "N", StringComparison.OrdinalIgnoreCase ) )
 				customer.Status = CustomerStatus.NonCustomer;
-			else if( string.Equals( changeReason, "T", StringComparison.OrdinalIgnoreCase ) )
+			else if( string.Equals( cutOffStatus, "T", StringComparison.OrdinalIgnoreCase ) )
 				customer.Status = CustomerStatus.Terminated;
 
 			customer.CreatedTime = Shared.GetSQLCompatibleDateTimeLocal( data[ "create_timestamp" ] );
@@ -893,11 +893,11 @@ namespace WeighbridgeModule.Service
 
 		private string GetMyBranchesIds()
 		{
-			var names = new List<string>();
+			var ids = new List<string>();
 			foreach( var item in Program.InstallationSettings.MyBranches )
-				names.Add( item.Id );
+				ids.Add( item.Id );
 
-			return string.Join( ",", names );
+			return string.Join( ",", ids );
 		}
 
 		public List<Customer> GetCustomers( DateTime updatedAfter, int offset, int count, out bool hasMore )
@@ -920,8 +920,7 @@ namespace WeighbridgeModule.Service
 			EntitySchema entitySchema = GetEntitySchema( _entityPaths[ "Customer" ] );
 			ApiQuery query = _api.CreateQuery( entitySchema );
 
-			string queryStr = string.Empty;
-			queryStr = "cust_number!=0";
+			string queryStr = "cust_number!=0";
 
 			if( updatedAfter > DateTime.MinValue )
 			{
@@ -1166,9 +1165,9 @@ namespace WeighbridgeModule.Service
 				return TicketWeightSource.ScaleIndicator;
 
 			int src = Convert.ToInt32( value );
-			if( src == 2 )
+			if( src == (int)TicketWeightSource.ManualInput )
 				return TicketWeightSource.ManualInput;
-			if( src == 3 )
+			if( src == (int)TicketWeightSource.TruckTareWeight )
 				return TicketWeightSource.TruckTareWeight;
 
 			return TicketWeightSource.ScaleIndicator;
@@ -1260,30 +1259,30 @@ namespace WeighbridgeModule.Service
 
 		private string GetTicketStatus( TicketStatus status )
 		{
-			string rst = string.Empty;
+			string code = string.Empty;
 			switch( status )
 			{
 				case TicketStatus.New:
 				case TicketStatus.Open:
-					rst = "O";
+					code = "O";
 					break;
 				case TicketStatus.Completed:
-					rst = "C";
+					code = "C";
 					break;
 				case TicketStatus.Invoiced:
-					rst = "I";
+					code = "I";
 					break;
 				case TicketStatus.Deleted:
-					rst = "D";
+					code = "D";
 					break;
 				case TicketStatus.AcceptedBySpotter:
-					rst = "A";
+					code = "A";
 					break;
 				case TicketStatus.RejectedBySpotter:
-					rst = "R";
+					code = "R";
 					break;
 			}
-			return rst;
+			return code;
 		}
 
 		const string RouteSumValueSeparator =  "|";
@@ -1310,21 +1309,20 @@ namespace WeighbridgeModule.Service
 			}
 			else if( ticket.SubTickets.Count > 0 )
 			{
-				var s = new List<string>();
+				var subTicketNumbers = new List<string>();
 				foreach( Ticket sub in ticket.SubTickets )
 				{
-					s.Add( sub.TicketNumber );
+					subTicketNumbers.Add( sub.TicketNumber );
 				}
-				r.Add( "SubTicketsList", string.Join( ",", s ) );
+				r.Add( "SubTicketsList", string.Join( ",", subTicketNumbers ) );
 			}
 			r.Add( "ticket_status", GetTicketStatus( ticket.Status ) );
 
 			if( ticket.GenerationTime.HasValue )
 			{
-				DateTime time = DateTime.SpecifyKind( (DateTime)ticket.GenerationTime, DateTimeKind.Unspecified );
+				DateTime time = DateTime.SpecifyKind( ticket.GenerationTime.Value, DateTimeKind.Unspecified );
 				r.Add( "ticket_date", time.Date );
-				var timeOfDay = time.TimeOfDay;
-				r.Add( "create_time", (int)timeOfDay.TotalSeconds );
+				r.Add( "create_time", (int)time.TimeOfDay.TotalSeconds );
 			}
 			r.Add( "scale_site_number", ticket.ScaleSiteNumber );
 			r.Add( "site_number", ticket.SiteNumber );
@@ -1513,9 +1511,9 @@ namespace WeighbridgeModule.Service
 				{
 					foreach( var e in err.Errors )
 					{
-						string d = string.Format( "{0}{1}", !string.IsNullOrWhiteSpace( e.Field ) ? e.Field + ":" : string.Empty, e.Error );
-						if( !string.IsNullOrWhiteSpace( d ) )
-							errDetails += d + "; ";
+						string detail = string.Format( "{0}{1}", !string.IsNullOrWhiteSpace( e.Field ) ? e.Field + ":" : string.Empty, e.Error );
+						if( !string.IsNullOrWhiteSpace( detail ) )
+							errDetails += detail + "; ";
 					}
 				}
 			}
@@ -1551,13 +1549,12 @@ namespace WeighbridgeModule.Service
 		{
 			Logger.Info( LogSource, string.Format( "Uploading file \"{0}\" to Azure server...", photo.FileName ) );
 
-			string errorMessage = null;
 			var uploader = new AzureFileStorageLib.FileUploader( _api, AzureFileStorageLib.LinkToDestination.WeighBridge, string.Format( "{0}-{1}", ticket.ScaleSiteNumber, ticket.TicketNumber ), Path.Combine( CurrentSession.AttachmentFileFolder, photo.FileName ) );
 			uploader.CreateDateTime = photo.GenerationTimeUTC;
 			uploader.MimeType = "image/jpeg";
 			uploader.Description = photo.Description;
 			uploader.UploadAsync().Wait();
-			errorMessage = uploader.Result.Error;
+			string errorMessage = uploader.Result.Error;
 			if( !string.IsNullOrEmpty( errorMessage ) )
 			{
 				if( uploader.Result.IsCriticalError )
@@ -1579,10 +1576,10 @@ namespace WeighbridgeModule.Service
 			try
 			{
 				using( var fsSource = new FileStream( filePath, FileMode.Open ) )
-				using( var msCompressed = new MemoryStream() )
+				using( var memoryStream = new MemoryStream() )
 				{
-					fsSource.CopyTo( msCompressed );
-					content = msCompressed.ToArray();
+					fsSource.CopyTo( memoryStream );
+					content = memoryStream.ToArray();
 				}
 				Logger.Info( LogSource, string.Format( "File size: {0:#,###.##} Bytes", content.Length ) );
 			}
@@ -1595,7 +1592,7 @@ namespace WeighbridgeModule.Service
 
 			if( content == null || content.Length == 0 )
 			{
-				Logger.Error( LogSource, string.Format( "File size is 0. Nothing to upload." ) );
+				Logger.Error( LogSource, "File size is 0. Nothing to upload." );
 				return;	
 			}
 
@@ -1731,16 +1728,16 @@ namespace WeighbridgeModule.Service
 
 			EntitySchema entitySchema = GetEntitySchema( _entityPaths[ "Truck" ] );
 			ApiQuery query = _api.CreateQuery( entitySchema );
-			string escapedString = string.Empty;
+			string queryStr = string.Empty;
 			for( int i = 0; i < truckNums.Count; i++ )
 			{
-				if( !string.IsNullOrEmpty( escapedString ) )
+				if( !string.IsNullOrEmpty( queryStr ) )
 				{
-					escapedString += " OR ";
+					queryStr += " OR ";
 				}
-				escapedString += string.Format( "truck_no='{0}'", GetEscapedString( truckNums[ i ] ) );
+				queryStr += string.Format( "truck_no='{0}'", GetEscapedString( truckNums[ i ] ) );
 			}
-			query.Query = escapedString;
+			query.Query = queryStr;
 			ResultSet reader = ExecuteReader( query );
 
 			while( reader.Next() )
@@ -1758,7 +1755,7 @@ namespace WeighbridgeModule.Service
 		{
 			Logger.Info( LogSource, string.Format( "Uploading Truck: {0}", truck ) );
 
-			string jsonData = string.Format( "PlateNumber={0}&TruckNumber={1}&TareWeight={2}&TareDate={3}&TareExpiryDate={4}",
+			string formData = string.Format( "PlateNumber={0}&TruckNumber={1}&TareWeight={2}&TareDate={3}&TareExpiryDate={4}",
 				Uri.EscapeDataString( truck.PlateNumber ?? string.Empty ),
 				Uri.EscapeDataString( truck.TruckNumber ?? string.Empty ),
 				truck.TareWeightInKg,
@@ -1767,10 +1764,10 @@ namespace WeighbridgeModule.Service
 				);
 
 			string action = "actions/SaveTareWeight";
-			Logger.Info( LogSource, string.Format( "Calling custom API: {0}, params=\"{1}\"", action, jsonData ) );
+			Logger.Info( LogSource, string.Format( "Calling custom API: {0}, params=\"{1}\"", action, formData ) );
 			try
 			{
-				string jsonStr = _api.ExecuteRaw( action, jsonData, "POST" );
+				string jsonStr = _api.ExecuteRaw( action, formData, "POST" );
 				JObject result = (JObject)ParseJson( jsonStr );
 				string error = Convert.ToString( result[ "error" ] );
 				if( !string.IsNullOrEmpty( error ) )
@@ -1888,7 +1885,7 @@ namespace WeighbridgeModule.Service
 			var list = new List<WasteInventory>();
 			EntitySchema entitySchema = GetEntitySchema( _entityPaths[ "WasteIventory" ] );
 			ApiQuery query = _api.CreateQuery( entitySchema );
-			query.Query = string.Format( "Active='true'");
+			query.Query = "Active='true'";
 			query.Output = OutputFormat.JSON;
 			ResultSet reader = ExecuteReader( query );
 
