@@ -424,30 +424,30 @@ namespace WeighbridgeModule.Model
 
         private decimal GetLinkedCustomer(string truckNumber)
         {
-            decimal customer = 1;
+            decimal customerNumber = 1;
             var list = TruckRepository.GetTrucks(truckNumber);
             if (list != null && list.Count > 0)
             {
-                customer = list[0].CustomerNumber;
+                customerNumber = list[0].CustomerNumber;
             }
 
-            return customer;
+            return customerNumber;
         }
 
         private string GetCurrentTicketNumber()
         {
             TicketNumber ticketNum = SessionRepository.GetCurrentTicketNumber();
-            if (ticketNum == null || ticketNum.LocalSeqNum >= 9999)
+            if (ticketNum == null || ticketNum.LocalSeqNum >= TicketNumber.MaxLocalSeqNum)
             {
                 int startNum;
-                string result = this.Service.GetNewUniqueSeqNum(out startNum);
-                if (string.IsNullOrEmpty(result) && startNum > 0)
+                string errorMsg = this.Service.GetNewUniqueSeqNum(out startNum);
+                if (string.IsNullOrEmpty(errorMsg) && startNum > 0)
                 {
                     ticketNum = SessionRepository.ResetTicketNumber(startNum);
                 }
                 else
                 {
-                    throw new ApplicationException(string.Format("Failed to generate new ticket number: {0}", result));
+                    throw new ApplicationException(string.Format("Failed to generate new ticket number: {0}", errorMsg));
                 }
             }
 
@@ -735,9 +735,9 @@ namespace WeighbridgeModule.Model
 
                 string[] serviceCodeArray = containerType.ServiceCodes.Split(new char[] {','});
 
-                for (int temp = 0; temp < serviceCodeArray.Length; temp++)
+                for (int i = 0; i < serviceCodeArray.Length; i++)
                 {
-                    string serviceCodeId = serviceCodeArray[temp];
+                    string serviceCodeId = serviceCodeArray[i];
 
                     var matchedServiceCode = serviceCodes.Find(e => string.Equals(e.Id, serviceCodeId));
                     if (matchedServiceCode != null)
@@ -902,10 +902,10 @@ namespace WeighbridgeModule.Model
             }
 
             string tipSiteIdPrefix = string.Empty;
-            decimal temp;
-            if (decimal.TryParse(Program.InstallationSettings.TipSiteNumber, out temp))
+            decimal tipSiteNumber;
+            if (decimal.TryParse(Program.InstallationSettings.TipSiteNumber, out tipSiteNumber))
             {
-                tipSiteIdPrefix = string.Format("{0:N0}.", temp);
+                tipSiteIdPrefix = string.Format("{0:N0}.", tipSiteNumber);
             }
 
             List<Vendor> result = new List<Vendor>();
@@ -929,8 +929,8 @@ namespace WeighbridgeModule.Model
                     }
                     else
                     {
-                        string[] tmpArray = item.WasteTypes.Split(COMMA_DELIMETER);
-                        if (tmpArray.Contains(wasteType))
+                        string[] vendorWasteTypes = item.WasteTypes.Split(COMMA_DELIMETER);
+                        if (vendorWasteTypes.Contains(wasteType))
                         {
                             result.Add(item);
                         }
@@ -1184,7 +1184,7 @@ namespace WeighbridgeModule.Model
         public Photo AddPhotoToTicket(Ticket ticket, GenLib.Camera.Photo camPhoto)
         {
             if (ticket == null) throw new ArgumentNullException("ticket");
-            if ((object)camPhoto == null) throw new ArgumentNullException("camPhoto");
+            if (camPhoto == null) throw new ArgumentNullException("camPhoto");
 
             CrashReporter.TrackEvent("AddPhotoToTicket");
 

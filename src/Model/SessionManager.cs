@@ -102,12 +102,12 @@ namespace WeighbridgeModule.Model
                     if (ticketNumber == null)
                     {
                         ReportProgress("Getting Unique Sequence Number...");
-                        int nextTicketNumber;
-                        string errorMsg = m_service.GetNewUniqueSeqNum(out nextTicketNumber);
+                        int uniqueSeqNum;
+                        string errorMsg = m_service.GetNewUniqueSeqNum(out uniqueSeqNum);
 
-                        if (string.IsNullOrEmpty(errorMsg) && nextTicketNumber > 0)
+                        if (string.IsNullOrEmpty(errorMsg) && uniqueSeqNum > 0)
                         {
-                            ticketNumber = SessionRepository.ResetTicketNumber(nextTicketNumber);
+                            ticketNumber = SessionRepository.ResetTicketNumber(uniqueSeqNum);
                         }
                         else
                         {

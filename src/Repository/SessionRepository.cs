@@ -142,38 +142,38 @@ namespace WeighbridgeModule.Repository
 
         public static TicketNumber GenerateNextTicketNumber()
         {
-            TicketNumber ticket = GetCurrentTicketNumber();
-            if (ticket != null)
+            TicketNumber ticketNumber = GetCurrentTicketNumber();
+            if (ticketNumber != null)
             {
-                if (ticket.LocalSeqNum < 9999)
+                if (ticketNumber.LocalSeqNum < TicketNumber.MaxLocalSeqNum)
                 {
-                    ticket.LocalSeqNum++;
-                    XmlFileHelper.SaveToXmlEncrypted(TicketNumberFileName, ticket);
+                    ticketNumber.LocalSeqNum++;
+                    XmlFileHelper.SaveToXmlEncrypted(TicketNumberFileName, ticketNumber);
                 }
             }
 
-            Logger.Info(LogSource, String.Format("Next Ticket Number is: {0}", (ticket == null ? "N/A" : ticket.ToString())));
+            Logger.Info(LogSource, String.Format("Next Ticket Number is: {0}", (ticketNumber == null ? "N/A" : ticketNumber.ToString())));
 
-            return ticket;
+            return ticketNumber;
         }
 
         public static TicketNumber ResetTicketNumber(int newUniqueSeqNum)
         {
-            TicketNumber ticket = GetCurrentTicketNumber();
-            if (ticket != null)
+            TicketNumber ticketNumber = GetCurrentTicketNumber();
+            if (ticketNumber != null)
             {
-                ticket.LocalSeqNum  = 0;
-                ticket.UniqueSeqNum = newUniqueSeqNum;
+                ticketNumber.LocalSeqNum  = 0;
+                ticketNumber.UniqueSeqNum = newUniqueSeqNum;
             }
             else
             {
-                ticket = new TicketNumber { UniqueSeqNum = newUniqueSeqNum, LocalSeqNum = 0 };
+                ticketNumber = new TicketNumber { UniqueSeqNum = newUniqueSeqNum, LocalSeqNum = 0 };
             }
-            XmlFileHelper.SaveToXmlEncrypted(TicketNumberFileName, ticket);
+            XmlFileHelper.SaveToXmlEncrypted(TicketNumberFileName, ticketNumber);
             
             Logger.Info(LogSource, String.Format("Reset Ticket Number to: {0}", GetCurrentTicketNumber()));
 
-            return ticket;
+            return ticketNumber;
         }
 
         public static void SaveWasteTypes(List<WasteType> items)
@@ -199,9 +199,7 @@ namespace WeighbridgeModule.Repository
 
         public static List<WasteType> GetWasteTypes()
         {
-            return SQLiteDb.Conn.Table<WasteType>().Select(item => {
-                return item;
-            }).ToList();
+            return SQLiteDb.Conn.Table<WasteType>().ToList();
         }
 
         public static void SaveVendorDisposalRates(List<VendorDisposalRate> items)
