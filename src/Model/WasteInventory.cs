@@ -4,7 +4,6 @@ using System.Linq;
 using GenLib.Periphery.Scale;
 using GenLib.Utils;
 using WeighbridgeModule.Repository;
-using ErrorEventArgs = System.IO.ErrorEventArgs;
 
 namespace WeighbridgeModule.Model
 {
@@ -57,16 +56,16 @@ namespace WeighbridgeModule.Model
 		public void UpdateWasteInventory()
 		{
 			var tagName = "WasteInventoryLastUpdatedTime";
-			var WasteInventoryLastUpdatedTime = Repository.SessionRepository.GetGenericInfo<long>(tagName);
+			var wasteInventoryLastUpdatedTime = Repository.SessionRepository.GetGenericInfo<long>(tagName);
 			// get all tickets' whose waste inventory has not been updated
 			var tickets = TicketRepository.GetTickets(new TicketSearchFilter
 			{
-				LastUpdatedTime = DateTime.FromFileTime(WasteInventoryLastUpdatedTime),
+				LastUpdatedTime = DateTime.FromFileTime(wasteInventoryLastUpdatedTime),
 				OpenTicketsOnly = false
 			});
-			Logger.Info(LogSource, string.Format("Updating Waste Inventory, last updated: {0}. Tickets: {1}", WasteInventoryLastUpdatedTime, tickets.Count));
+			Logger.Info(LogSource, string.Format("Updating Waste Inventory, last updated: {0}. Tickets: {1}", wasteInventoryLastUpdatedTime, tickets.Count));
 
-			long newWasteInventoryLastUpdatedTime = WasteInventoryLastUpdatedTime;
+			long newWasteInventoryLastUpdatedTime = wasteInventoryLastUpdatedTime;
 			//update the inventory
 			foreach (Ticket ticket in tickets)
 			{
@@ -78,7 +77,7 @@ namespace WeighbridgeModule.Model
 				if (ticket.UpdateTimeStamp == null)
 					continue;
 
-				if (ticket.UpdateTimeStamp.Value.ToFileTime() <= WasteInventoryLastUpdatedTime)
+				if (ticket.UpdateTimeStamp.Value.ToFileTime() <= wasteInventoryLastUpdatedTime)
 					continue;
 
 				// a completed ticket updated later (e.g. invoiced) is counted once only
@@ -101,7 +100,7 @@ namespace WeighbridgeModule.Model
 			var wasteInventories = Repository.SessionRepository.GetWasteInventory(ticket.WasteType, ticket.SubLocationId);
 			if (wasteInventories == null || wasteInventories.Count == 0)
 			{ 
-				Logger.Info(LogSource, string.Format("Didn't find Waste Inventory."));
+				Logger.Info(LogSource, "Didn't find Waste Inventory.");
 				return;
 			}
 			Logger.Info(LogSource, string.Format("Found {0} Waste Inventory.", wasteInventories.Count));
@@ -121,10 +120,10 @@ namespace WeighbridgeModule.Model
 					continue;
 				}
 
-				decimal amount = default(decimal);
+				decimal amount = 0;
 				if (uomType == TicketBillingType.Weight)
 				{
-					UnitOfMessure weightUnit = default(UnitOfMessure);
+					UnitOfMessure weightUnit;
 					if (WeightData.TryParseUnitOfMeasurement(wasteInventory.Uom, out weightUnit) == false)
 					{
 						Logger.Warn(LogSource, string.Format("Site UOM ({0}) is invalid weight uom.", wasteInventory.Uom));
@@ -150,7 +149,7 @@ namespace WeighbridgeModule.Model
 				}
 
 				//update waste inventory
-				wasteInventory.Stock = wasteInventory.Stock + (decimal)amount;
+				wasteInventory.Stock = wasteInventory.Stock + amount;
 				wasteInventoriesToUpdate.Add(wasteInventory);
 				Logger.Info(LogSource, string.Format("Updated waste inventory: Site:{0}, SubLoc:{1}, Type={2}. Old Stock={3}, New Stock={4}, Change={5}, UOM={6}",
 																	wasteInventory.SiteId, wasteInventory.SubLocationVendorId, wasteInventory.WasteTypeCode,
