@@ -538,7 +538,7 @@ namespace WeighbridgeModule.Model
             cash = BillingInfo.RoundMoney(cash);
             card = BillingInfo.RoundMoney(card);
 
-            decimal voucherAmount = BillingInfo.RoundMoney(voucherInPercentage ? TotalChargeIncTax * ( voucher / (decimal)100 ) : voucher);
+            decimal voucherAmount = BillingInfo.RoundMoney(voucherInPercentage ? TotalChargeIncTax * ( voucher / 100m ) : voucher);
             string voucherUnit = "No voucher";
             if (voucherInPercentage)
             {

@@ -15,8 +15,7 @@ namespace WeighbridgeModule.Repository {
     static class TicketRepository {
         private static readonly string LogSource = "TicketRepository";
         public static DateTime? GetMostRecentUpdatedTime() {
-            var recentTime = SQLiteDb.Conn.Table<Ticket>().Max(e => e.UpdateTimeStamp);
-            return recentTime;
+            return SQLiteDb.Conn.Table<Ticket>().Max(e => e.UpdateTimeStamp);
         }
 
         public static IEnumerable<Ticket> GetTicketsWithError() {
@@ -129,8 +128,8 @@ namespace WeighbridgeModule.Repository {
 
             ticket.Photos = PhotoRepository.GetByTicketNumber(ticket.TicketNumber);
 
-            var what = SQLiteDb.Conn.Table<LogItem>().Where(item => item.TicketNumber == ticket.TicketNumber);
-            ticket.Logs = what.ToList();
+            var logs = SQLiteDb.Conn.Table<LogItem>().Where(item => item.TicketNumber == ticket.TicketNumber);
+            ticket.Logs = logs.ToList();
 
             if(ticket.CustomerNumber > 0) {
                 var customer = SQLiteDb.Conn.Table<Customer>().Where(item => item.CustomerNumber == ticket.CustomerNumber).FirstOrDefault();
@@ -147,8 +146,8 @@ namespace WeighbridgeModule.Repository {
             var sw = new Stopwatch();
             sw.Start();
             List<Ticket> tickets = new List<Ticket>();
-            int fk = Program.InstallationSettings.ScaleSiteNumber;
-            var query = SQLiteDb.Conn.Table<Ticket>().Where(item => item.ScaleSiteNumber == fk
+            int scaleSiteNumber = Program.InstallationSettings.ScaleSiteNumber;
+            var query = SQLiteDb.Conn.Table<Ticket>().Where(item => item.ScaleSiteNumber == scaleSiteNumber
                                         && (item.UpdateTimeStamp == null || item.UpdateTimeStamp > filter.LastUpdatedTime) //"UpdateTimeStamp" default include sub-tickets
                                         && (item.MasterTicketNumber == null || item.MasterTicketNumber == "" || item.MasterTicketNumber == "0") //only master tickets
                                         && (filter.IncludingStatus.Contains(item.Status) || item.SyncStatus == SyncStatus.ErrorOccured)

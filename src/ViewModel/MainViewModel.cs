@@ -386,7 +386,7 @@ namespace WeighbridgeModule.ViewModel
 				return null;
 			}
 
-			Ticket ticket = LoadTicketDetails(ticketNum.ToString());
+			Ticket ticket = LoadTicketDetails(ticketNum);
 
 			TicketViewModel vm = new TicketViewModel(Session, ticket)
 			{
