@@ -49,15 +49,15 @@ namespace WeighbridgeModule.Model
                 }
             }
 
-            var tq = SQLiteDb.Conn.Table<Customer>();
+            var query = SQLiteDb.Conn.Table<Customer>();
             if (id != decimal.Zero)
-                tq = tq.Where(e => e.CustomerNumber == id);
+                query = query.Where(e => e.CustomerNumber == id);
             if (!string.IsNullOrEmpty(name))
-                tq = tq.Where(e => e.Name.ToUpper().Contains(name.ToUpper()));
+                query = query.Where(e => e.Name.ToUpper().Contains(name.ToUpper()));
             if (!string.IsNullOrEmpty(addr))
-                tq = tq.Where(e => e.AddressLine1.ToUpper().Contains(addr.ToUpper()));
+                query = query.Where(e => e.AddressLine1.ToUpper().Contains(addr.ToUpper()));
 
-            result = tq.ToList();
+            result = query.ToList();
 
             Logger.Info(LogSource, $"{result.Count} customers found.");
 
@@ -76,16 +76,15 @@ namespace WeighbridgeModule.Model
 
             try
             {
-                List<Customer> downloaded = null;
-                await Task.Run(() => downloaded = Session.Service.FindCustomers(custNumbers));
+                var downloaded = await Task.Run(() => Session.Service.FindCustomers(custNumbers));
                 CustomerRepository.SaveCustomers(downloaded);
             }
             catch (Exception ex)
             {
                 Logger.Warn(LogSource, $"Error occured when FindCustomers: {ex.Message}");
             }
-            var tq = SQLiteDb.Conn.Table<Customer>();
-            result = tq.Where(item => custNumbers.Contains(item.CustomerNumber)).ToList();
+            var query = SQLiteDb.Conn.Table<Customer>();
+            result = query.Where(item => custNumbers.Contains(item.CustomerNumber)).ToList();
 
             Logger.Info(LogSource, $"Found {result.Count} customers.");
 

@@ -36,7 +36,8 @@ namespace WeighbridgeModule.Model
 
 			Logger.Info(LogSource, string.Format("Found {0} trucks in local db.", trucks.Count));
 
-			return trucks;		}
+			return trucks;
+		}
 
 		public Truck FindTruckInLocalDatabase(string truckNum)
 		{
@@ -62,8 +63,8 @@ namespace WeighbridgeModule.Model
 
             Logger.Info(LogSource, string.Format("Finding Trucks by id: {0}", string.Join(",",truckNumbers)));
 
-            Expression<Func<Truck, bool>> selectw = item => truckNumbers.Contains(item.TruckNumber);
-            var localList = SQLiteDb.Conn.Table<Truck>().Where(selectw);
+            Expression<Func<Truck, bool>> isRequestedTruck = item => truckNumbers.Contains(item.TruckNumber);
+            var localList = SQLiteDb.Conn.Table<Truck>().Where(isRequestedTruck);
             if (localList.Count() > 0)
             {
                 trucks.AddRange(localList);
@@ -81,7 +82,7 @@ namespace WeighbridgeModule.Model
             #region download missing trucks from server
             try
 			{
-                List<Truck> downloaded = await Task.Run(()=>downloaded = Session.Service.GetTrucks(truckNumbers));
+                List<Truck> downloaded = await Task.Run(() => Session.Service.GetTrucks(truckNumbers));
                 TruckRepository.SaveTrucks(downloaded);
                 trucks.AddRange(downloaded);
             }

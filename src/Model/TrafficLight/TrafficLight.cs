@@ -91,7 +91,7 @@ namespace WeighbridgeModule.Model.TrafficLight
             if (!string.IsNullOrEmpty(initError))
                 return LastError = initError;
 
-            Logger.Info(LogSource, string.Format("Getting current status of the lights..."));
+            Logger.Info(LogSource, "Getting current status of the lights...");
 
             var result = await m_lightSwitch.GetCurrentStatusAsync();
 
@@ -139,7 +139,7 @@ namespace WeighbridgeModule.Model.TrafficLight
             if (m_lightSwitch != null)
                 return null;
 
-            Logger.Info(LogSource, string.Format("Initing light switch..."));
+            Logger.Info(LogSource, "Initing light switch...");
 
             var error = Settings.Validate();
             if (string.IsNullOrEmpty(error) == false)
@@ -190,8 +190,7 @@ namespace WeighbridgeModule.Model.TrafficLight
 
         public void Connect()
         {
-            var task = Task.Run(() => ConnectAsync());
-            task.Wait();
+            Task.Run(() => ConnectAsync()).Wait();
         }
 
         public void Disconnect()
