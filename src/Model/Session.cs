@@ -171,7 +171,7 @@ namespace WeighbridgeModule.Model
                     }
                 }
 
-                Logger.Info(LogSource, string.Format("Ticket upload finished, {0} of {1} succ -------- ", iCounter, iTotal));
+                Logger.Info(LogSource, string.Format("Ticket upload finished, {0} of {1} succ -------- ", iSucc, iTotal));
             }
 
             {
@@ -905,7 +905,7 @@ namespace WeighbridgeModule.Model
             decimal tipSiteNumber;
             if (decimal.TryParse(Program.InstallationSettings.TipSiteNumber, out tipSiteNumber))
             {
-                tipSiteIdPrefix = string.Format("{0:N0}.", tipSiteNumber);
+                tipSiteIdPrefix = string.Format("{0:F0}.", tipSiteNumber);
             }
 
             List<Vendor> result = new List<Vendor>();

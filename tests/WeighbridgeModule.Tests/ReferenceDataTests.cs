@@ -73,6 +73,7 @@ namespace WeighbridgeModule.Tests
             session.LoadVendors();
 
             Assert.Equal(new[] { "1000", "1000.001" }, session.SubLocations.Select(e => e.Id));
+            Assert.Equal(new[] { "1000", "1000.001" }, session.GetSubLocations(null).Select(e => e.Id));
         }
 
         [Fact]
